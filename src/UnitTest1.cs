@@ -118,7 +118,7 @@ namespace androidTest
         //方向・移動距離（速度）を指定して任意の方向へスクロールする関数
 
         private static void Scroll(int fromX, int fromY, int toX, int toY,
-        AndroidDriver<IWebElement> driver)
+        AndroidDriver driver)
         {      
             var action = new TouchAction(driver);
             // Coordinates are given on a 1200 x 1824 base screen and scaled to the real size.
@@ -135,7 +135,7 @@ namespace androidTest
         }
 
         //タッチ操作画面テスト
-        private static void ActionClick(AndroidDriver<IWebElement> driver, int x, int y)
+        private static void ActionClick(AndroidDriver driver, int x, int y)
         {
             ITouchAction actions = new TouchAction(driver);
             // This uses the same base-to-device scaling as Scroll. For example, y = 912 on a
@@ -161,18 +161,18 @@ namespace androidTest
             try
             {
                 capabilities = new AppiumOptions();
-                capabilities.AddAdditionalCapability("deviceName", "device");
-                capabilities.AddAdditionalCapability("uid", uid);
-                capabilities.AddAdditionalCapability("platformName", "Android");
-                capabilities.AddAdditionalCapability("platformVersion", version);//"9.0"
-                capabilities.AddAdditionalCapability("unicodeKeyboard", "true");//unicode(日本語)
-                capabilities.AddAdditionalCapability("resetKeyboard", "true");  //初期設定のKB
-                capabilities.AddAdditionalCapability("appPackage", "com.example.dorbelor.test2");    // Android app details
-                capabilities.AddAdditionalCapability("appActivity", "com.example.dorbelor.test2.MainActivity");
+                capabilities.DeviceName = "device";
+                capabilities.AddAdditionalAppiumOption("uid", uid);
+                capabilities.PlatformName = "Android";
+                capabilities.PlatformVersion = version;//"9.0"
+                capabilities.AddAdditionalAppiumOption("unicodeKeyboard", "true");//unicode(日本語)
+                capabilities.AddAdditionalAppiumOption("resetKeyboard", "true");  //初期設定のKB
+                capabilities.AddAdditionalAppiumOption("appPackage", "com.example.dorbelor.test2");    // Android app details
+                capabilities.AddAdditionalAppiumOption("appActivity", "com.example.dorbelor.test2.MainActivity");
                 // The app keeps its data between sessions, so each repeat starts from whatever
                 // state the previous run left.
-                capabilities.AddAdditionalCapability("noReset", "true");   //「true」に設定すると、セッション開始時にアプリの状態をリセットしない。
-                capabilities.AddAdditionalCapability("app", Directory.GetCurrentDirectory() + @"/app-debug.apk"); //to use apk file 設定.apkファイルを使用するため
+                capabilities.AddAdditionalAppiumOption("noReset", "true");   //「true」に設定すると、セッション開始時にアプリの状態をリセットしない。
+                capabilities.App = Directory.GetCurrentDirectory() + @"/app-debug.apk"; //to use apk file 設定.apkファイルを使用するため
                 Console.WriteLine("初期化設定配置");
             }
             catch(Exception e)
@@ -188,7 +188,7 @@ namespace androidTest
             var serverUri = new Uri(serverUriStr);
             // Commands may take up to 180 seconds before the client gives up. Screen_X and
             // Screen_Y must be set from this session before any scaled touch is made.
-            var driver = new AndroidDriver<IWebElement>(serverUri, capabilities, TimeSpan.FromSeconds(180));
+            var driver = new AndroidDriver(serverUri, capabilities, TimeSpan.FromSeconds(180));
             Screen_X = driver.Manage().Window.Size.Width;   //スクリーンの大きさ(実際のサイズの幅)
             Screen_Y = driver.Manage().Window.Size.Height;  //スクリーンの大きさ(実際のサイズの高さ)
             Console.WriteLine("テスト端末解像度: Width:[{0}],Height:[{1}]", Screen_X, Screen_Y);
@@ -245,14 +245,14 @@ namespace androidTest
                 Console.WriteLine("カーソル移動テスト");
                 driver.PressKeyCode(122, -1);   //by perssing "←home" key
                 driver.PressKeyCode(123, -1);   //by perssing "→end" key
-                driver.FindElementById("com.example.dorbelor.test2:id/inputText").Clear();
+                driver.FindElement(By.Id("com.example.dorbelor.test2:id/inputText")).Clear();
                 Console.WriteLine("テキスト文字クリア");
                 //edit textbox input test
                 Console.WriteLine("テキスト文字入力");
                 TexttestWriteLineCheck(driver, "com.example.dorbelor.test2:id/inputText", "日本語", textdata_jp, 1);
-                driver.FindElementById("com.example.dorbelor.test2:id/inputText").Clear();
+                driver.FindElement(By.Id("com.example.dorbelor.test2:id/inputText")).Clear();
                 TexttestWriteLineCheck(driver, "com.example.dorbelor.test2:id/inputText", "英語", textdata_en, 1);
-                driver.FindElementById("com.example.dorbelor.test2:id/inputText").Clear();
+                driver.FindElement(By.Id("com.example.dorbelor.test2:id/inputText")).Clear();
             }
 
             if (driver.ElementProcess(By.Id("com.example.dorbelor.test2:id/ViolationTest"), 5))
@@ -291,14 +291,14 @@ namespace androidTest
         }
 
         //テクストボックスへ文字入力
-        public static void TexttestWriteLineCheck(AndroidDriver<IWebElement> driver, string idName, string languageType, string testStr, int cnt)
+        public static void TexttestWriteLineCheck(AndroidDriver driver, string idName, string languageType, string testStr, int cnt)
         {
             Console.WriteLine("[{0}] [{1}]言語入力開始...", idName, languageType);
             // Only reading the text back is guarded. A failure in SendKeys propagates to MainTest.
-            driver.FindElementById(idName).SendKeys(testStr);
+            driver.FindElement(By.Id(idName)).SendKeys(testStr);
             try
             {
-                Console.WriteLine("{0} 言語,[{1}] 入力しました", languageType, driver.FindElementById(idName).Text.Length);
+                Console.WriteLine("{0} 言語,[{1}] 入力しました", languageType, driver.FindElement(By.Id(idName)).Text.Length);
                 Console.WriteLine("[{0}] [{1}]入力操作終了", idName, languageType);
                 Console.WriteLine("第[{0}]回入力正常", cnt);
             }
