@@ -100,6 +100,7 @@ namespace AppiumServer
             byte[] answer = Encoding.UTF8.GetBytes(new JsonObject { ["value"] = value }.ToJsonString());
             http.Response.StatusCode = status;
             http.Response.ContentType = "application/json; charset=utf-8";
+            http.Response.ContentLength64 = answer.Length;
             http.Response.OutputStream.Write(answer, 0, answer.Length);
             http.Response.Close();
         }
