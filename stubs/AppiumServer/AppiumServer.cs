@@ -39,14 +39,16 @@ namespace AppiumServer
         public readonly Dictionary<string, int> Taps = new Dictionary<string, int>();
         public readonly List<int> KeyCodes = new List<int>();
         public readonly List<string> Activities = new List<string>();         // activities started
-        public string Context { get; private set; } = Native;
+        string context = Native;
 
         public AppiumServer(int port, int width, int height)
         {
             this.width = width;
             this.height = height;
             foreach (var name in new[] { "textlink", "button01", "inputText", "ViolationTest", "gachabutton", "gachadescription" })
+            {
                 Add(Native, App + name);
+            }
             Add(WebView, "comments");
             Add(WebView, "i am a link");
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -67,13 +69,23 @@ namespace AppiumServer
                 while (listener.IsListening)
                 {
                     HttpListenerContext http;
-                    try { http = listener.GetContext(); } catch (Exception) { return; }
+                    try
+                    {
+                        http = listener.GetContext();
+                    }
+                    catch (Exception)
+                    {
+                        return;   // Stop closed the listener
+                    }
                     Handle(http);
                 }
             }) { IsBackground = true }.Start();
         }
 
-        public void Stop() => listener.Close();
+        public void Stop()
+        {
+            listener.Close();
+        }
 
         void Handle(HttpListenerContext http)
         {
@@ -108,7 +120,10 @@ namespace AppiumServer
         class WebDriverError : Exception
         {
             public readonly string Error;
-            public WebDriverError(string error, string message) : base(message) { Error = error; }
+            public WebDriverError(string error, string message) : base(message)
+            {
+                Error = error;
+            }
         }
 
         JsonNode Route(string method, string[] r, JsonObject request)
@@ -116,9 +131,13 @@ namespace AppiumServer
             // Element commands are routed without their element id: "POST element/click".
             string command = method + " " + (r.Length == 5 && r[2] == "element" ? "element/" + r[4] : string.Join("/", r.Skip(2)));
             if (r.Length == 1 && method == "POST")
+            {
                 return NewSession(request);
+            }
             if (r.Length < 2)
-                throw new WebDriverError("unknown command", method + " " + string.Join("/", r));
+            {
+                throw new WebDriverError("unknown command", command);
+            }
             switch (command)
             {
                 case "DELETE ":
@@ -130,9 +149,13 @@ namespace AppiumServer
                 case "POST elements":
                     var found = Find((string)request["using"], (string)request["value"]);
                     if (r[2] == "elements")
+                    {
                         return new JsonArray(found.Select(Reference).ToArray());
+                    }
                     if (found.Count == 0)
-                        throw new WebDriverError("no such element", "no element " + request["value"] + " in " + Context);
+                    {
+                        throw new WebDriverError("no such element", "no element " + request["value"] + " in " + context);
+                    }
                     return Reference(found[0]);
                 case "POST element/click":
                     Click(ElementOf(r[3]).Name);
@@ -148,8 +171,10 @@ namespace AppiumServer
                 case "POST context":
                     string name = (string)request["name"];
                     if (name != Native && !(name == WebView && webViewOpen))
+                    {
                         throw new WebDriverError("no such context", "no context " + name);
-                    Context = name;
+                    }
+                    context = name;
                     Contexts.Add(name);
                     return null;
                 case "POST appium/device/press_keycode":
@@ -157,7 +182,7 @@ namespace AppiumServer
                     return null;
                 case "POST appium/device/start_activity":
                     Activities.Add((string)request["appActivity"]);
-                    Context = Native;
+                    context = Native;
                     return null;
             }
             throw new WebDriverError("unknown command", command);
@@ -168,12 +193,16 @@ namespace AppiumServer
             var sent = new JsonObject();
             var caps = request?["capabilities"];
             foreach (var part in new[] { caps?["alwaysMatch"], caps?["firstMatch"]?[0] })
+            {
                 foreach (var pair in part as JsonObject ?? new JsonObject())
+                {
                     sent[pair.Key] = pair.Value?.DeepClone();
+                }
+            }
             string id = Guid.NewGuid().ToString("N");
             Sessions.Add("begin " + id);
             Capabilities.Add(sent);
-            Context = Native;
+            context = Native;
             return new JsonObject { ["sessionId"] = id, ["capabilities"] = sent.DeepClone() };
         }
 
@@ -181,16 +210,25 @@ namespace AppiumServer
         List<Element> Find(string strategy, string value)
         {
             if (strategy == "css selector" && value.StartsWith("#"))
+            {
                 value = System.Text.RegularExpressions.Regex.Replace(value.Substring(1), @"\\(.)", "$1");
+            }
             else if (strategy != "id")
+            {
                 return new List<Element>();
-            return elements.Where(e => e.Context == Context && e.Name == value).ToList();
+            }
+            return elements.Where(e => e.Context == context && e.Name == value).ToList();
         }
 
-        static JsonNode Reference(Element e) => new JsonObject { ["element-6066-11e4-a52e-4f735466cecf"] = e.Id };
+        static JsonNode Reference(Element e)
+        {
+            return new JsonObject { ["element-6066-11e4-a52e-4f735466cecf"] = e.Id };
+        }
 
-        Element ElementOf(string id) =>
-            elements.FirstOrDefault(e => e.Id == id) ?? throw new WebDriverError("no such element", "no element " + id);
+        Element ElementOf(string id)
+        {
+            return elements.FirstOrDefault(e => e.Id == id) ?? throw new WebDriverError("no such element", "no element " + id);
+        }
 
         void Click(string name)
         {
@@ -201,7 +239,9 @@ namespace AppiumServer
                 Texts["comments"] = "";
             }
             if (name == App + "gachabutton")
+            {
                 Texts[App + "gachadescription"] = Prizes[random.Next(Prizes.Length)];
+            }
         }
 
         public static void Main(string[] args)

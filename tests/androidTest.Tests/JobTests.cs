@@ -34,7 +34,10 @@ namespace androidTest.Tests
             return standIn;
         }
 
-        public void Dispose() => standIns.ForEach(s => s.Stop());
+        public void Dispose()
+        {
+            standIns.ForEach(s => s.Stop());
+        }
 
         // Runs the built program as a person does, in a terminal, from a working directory that
         // holds the given setting.txt (none if null), with two keys typed.
@@ -42,7 +45,9 @@ namespace androidTest.Tests
         {
             string dir = Directory.CreateTempSubdirectory("androidTest").FullName;
             if (setting != null)
+            {
                 File.WriteAllText(Path.Combine(dir, "setting.txt"), setting);
+            }
             var start = new ProcessStartInfo("script", new[] { "-qec", "dotnet " + typeof(UnitTest1).Assembly.Location, "/dev/null" })
             {
                 WorkingDirectory = dir,
@@ -59,14 +64,16 @@ namespace androidTest.Tests
             return output.Result;
         }
 
-        static string[] SessionsOf(StandIn standIn) => standIn.Sessions.Select(s => s.Split(' ')[0]).ToArray();
+        static string[] SessionsOf(StandIn standIn)
+        {
+            return standIn.Sessions.Select(s => s.Split(' ')[0]).ToArray();
+        }
 
         [Fact]
         public void Start_ReadsFourLinesAPhoneAndRunsEachPhoneInItsThread()
         {
-            StartStandIn(out string uri1);
+            var first = StartStandIn(out string uri1);
             var second = StartStandIn(out string uri2);
-            var first = standIns[0];
             string output = RunProgram($"uid1\n9.0\n{uri1}\n1\nuid2\n10.0\n{uri2}\n2\nninth line\n");
 
             Assert.Contains("テスト端末[2台]情報", output);
@@ -99,8 +106,14 @@ namespace androidTest.Tests
             var console = Console.Out;
             var output = new StringWriter();
             Console.SetOut(output);
-            try { UnitTest1.MainTest("uid7", "9.0", uri, "1"); }
-            finally { Console.SetOut(console); }
+            try
+            {
+                UnitTest1.MainTest("uid7", "9.0", uri, "1");
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
             string printed = output.ToString();
 
             var caps = standIn.Capabilities.Single();
@@ -149,7 +162,10 @@ namespace androidTest.Tests
                 Assert.Single(driver.FindElements(By.Id(App + "textlink"), 0));
                 Assert.Empty(driver.FindElements(By.Id(App + "missing"), 0));
             }
-            finally { driver.Quit(); }
+            finally
+            {
+                driver.Quit();
+            }
         }
     }
 }
