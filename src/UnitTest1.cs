@@ -106,11 +106,18 @@ namespace androidTest
 
             public void phoneThread()
             {
-                // Count is converted on every pass. Text that is not a number throws here and ends
-                // only this phone's thread.
-                for (int i = 0; i < Convert.ToInt32(Count); i++)
+                // Count is converted on every pass. Text that is not a number throws here, and an
+                // exception in a run is printed and ends only this phone's thread.
+                try
                 {
-                    MainTest(uid, version, serverUriStr, Count);
+                    for (int i = 0; i < Convert.ToInt32(Count); i++)
+                    {
+                        MainTest(uid, version, serverUriStr, Count);
+                    }
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("[{0}] {1}", uid, e.Message);
                 }
             }
         }
@@ -162,7 +169,7 @@ namespace androidTest
             {
                 capabilities = new AppiumOptions();
                 capabilities.DeviceName = "device";
-                capabilities.AddAdditionalAppiumOption("uid", uid);
+                capabilities.AddAdditionalAppiumOption("udid", uid);
                 capabilities.PlatformName = "Android";
                 capabilities.PlatformVersion = version;//"9.0"
                 capabilities.AddAdditionalAppiumOption("unicodeKeyboard", "true");//unicode(日本語)
@@ -200,7 +207,8 @@ namespace androidTest
 
             Console.WriteLine("アプリからブラウザへ遷移...");
             // The switch only works once the linked page has opened a web view with this context
-            // name. The 150-second wait below gives it time to load.
+            // name, so it waits up to 150 seconds for it to load.
+            new WebDriverWait(driver, TimeSpan.FromSeconds(150)).Until(drv => driver.Contexts.Contains("WEBVIEW_com.tencent.mm:tools"));
             driver.Context = "WEBVIEW_com.tencent.mm:tools";//WeChat
             if (driver.ElementProcess(By.Id("comments"), 150))
             {
@@ -217,9 +225,10 @@ namespace androidTest
 
             Thread.Sleep(3000);
             Console.WriteLine("ブラウザからアプリへ遷移");
-            // This brings the app's main activity back to the front after the browser step, so the
-            // native ids below can be found again.
+            // This brings the app's main activity back to the front after the browser step, and the
+            // context back to the app, so the native ids below can be found again.
             driver.StartActivity("com.example.dorbelor.test2", "com.example.dorbelor.test2.MainActivity", "","" ,true);    
+            driver.Context = "NATIVE_APP";
 
             //ボタン 連打
             Console.WriteLine("ボタン押下テスト");

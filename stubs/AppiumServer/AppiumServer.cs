@@ -1,5 +1,6 @@
 // Stand-in for an Appium server and the Android phone it drives: the app
-// com.example.dorbelor.test2 (MainActivity) and, once its link is tapped, WeChat's web view.
+// com.example.dorbelor.test2 (MainActivity) and, a second after its link is tapped, WeChat's
+// web view.
 // It answers the W3C WebDriver and Appium commands that androidTest sends, on 127.0.0.1.
 // One server is one phone; the phone's state lasts across sessions.
 // Arguments: port (default 4723), screen width and height (default 1080 1920).
@@ -29,7 +30,8 @@ namespace AppiumServer
         readonly List<Element> elements = new List<Element>();
         readonly Random random = new Random();
         readonly int width, height;
-        bool webViewOpen;
+        DateTime webViewAt = DateTime.MaxValue;   // when the linked page's web view has loaded
+        bool webViewOpen => DateTime.Now >= webViewAt;
 
         // What the phone went through, for a person's console and for tests.
         public readonly List<string> Sessions = new List<string>();          // "begin <id>" and "end <id>", in order
@@ -168,6 +170,8 @@ namespace AppiumServer
                     return null;
                 case "GET element/text":
                     return Texts[ElementOf(r[3]).Name];
+                case "GET contexts":
+                    return new JsonArray(webViewOpen ? new JsonNode[] { Native, WebView } : new JsonNode[] { Native });
                 case "POST context":
                     string name = (string)request["name"];
                     if (name != Native && !(name == WebView && webViewOpen))
@@ -181,8 +185,7 @@ namespace AppiumServer
                     KeyCodes.Add((int)request["keycode"]);
                     return null;
                 case "POST appium/device/start_activity":
-                    Activities.Add((string)request["appActivity"]);
-                    context = Native;
+                    Activities.Add((string)request["appActivity"]);   // the context stays as it is
                     return null;
             }
             throw new WebDriverError("unknown command", command);
@@ -235,7 +238,7 @@ namespace AppiumServer
             Taps[name]++;
             if (name == App + "textlink")
             {
-                webViewOpen = true;
+                webViewAt = DateTime.Now.AddSeconds(1);
                 Texts["comments"] = "";
             }
             if (name == App + "gachabutton")

@@ -74,11 +74,12 @@ namespace androidTest.Tests
         {
             var first = StartStandIn(out string uri1);
             var second = StartStandIn(out string uri2);
-            string output = RunProgram($"uid1\n9.0\n{uri1}\n1\nuid2\n10.0\n{uri2}\n2\nninth line\n");
+            string output = RunProgram($"uid1\n9.0\n{uri1}\n1\nuid2\n10.0\n{uri2}\n2\nuid3\n9.0\n{uri1}\ntwo\nlast line\n");
 
-            Assert.Contains("テスト端末[2台]情報", output);
+            Assert.Contains("テスト端末[3台]情報", output);
             Assert.Contains("version：10.0", output);
-            Assert.DoesNotContain("第3台", output);
+            Assert.DoesNotContain("第4台", output);
+            Assert.Contains("[uid3] ", output);   // a bad count ends its own thread alone
             Assert.Equal(new[] { "begin", "end" }, SessionsOf(first));
             Assert.Equal(new[] { "begin", "end", "begin", "end" }, SessionsOf(second));
 
@@ -119,14 +120,14 @@ namespace androidTest.Tests
             var caps = standIn.Capabilities.Single();
             Assert.Equal("Android", (string)caps["platformName"]);
             Assert.Equal("9.0", (string)caps["appium:platformVersion"]);
-            Assert.Equal("uid7", (string)caps["appium:uid"]);
+            Assert.Equal("uid7", (string)caps["appium:udid"]);
             Assert.Equal("com.example.dorbelor.test2", (string)caps["appium:appPackage"]);
             Assert.Equal("com.example.dorbelor.test2.MainActivity", (string)caps["appium:appActivity"]);
             Assert.Equal("true", (string)caps["appium:noReset"]);
             Assert.EndsWith("/app-debug.apk", (string)caps["appium:app"]);
             Assert.Contains("テスト端末解像度: Width:[1080],Height:[1920]", printed);
 
-            Assert.Contains(StandIn.WebView, standIn.Contexts);
+            Assert.Equal(new[] { StandIn.WebView, StandIn.Native }, standIn.Contexts);
             Assert.Equal("This is a English test text.", standIn.Texts["comments"]);
             Assert.Equal(1, standIn.Taps["i am a link"]);
             Assert.Equal(new[] { "com.example.dorbelor.test2.MainActivity" }, standIn.Activities);
