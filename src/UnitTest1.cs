@@ -19,8 +19,8 @@ namespace androidTest
 {
     internal static class UnitTest1
     {
-        static int Screen_X = 0;
-        static int Screen_Y = 0;
+        [ThreadStatic] static int Screen_X = 0;
+        [ThreadStatic] static int Screen_Y = 0;
         private static void Main()
         {
 
@@ -195,7 +195,7 @@ namespace androidTest
             var serverUri = new Uri(serverUriStr);
             // Commands may take up to 180 seconds before the client gives up. Screen_X and
             // Screen_Y must be set from this session before any scaled touch is made.
-            var driver = new AndroidDriver(serverUri, capabilities, TimeSpan.FromSeconds(180));
+            using var driver = new AndroidDriver(serverUri, capabilities, TimeSpan.FromSeconds(180));
             Screen_X = driver.Manage().Window.Size.Width;   //スクリーンの大きさ(実際のサイズの幅)
             Screen_Y = driver.Manage().Window.Size.Height;  //スクリーンの大きさ(実際のサイズの高さ)
             Console.WriteLine("テスト端末解像度: Width:[{0}],Height:[{1}]", Screen_X, Screen_Y);

@@ -21,13 +21,13 @@ namespace androidTest.Tests
         const string App = "com.example.dorbelor.test2:id/";
         readonly List<StandIn> standIns = new List<StandIn>();
 
-        StandIn StartStandIn(out string uri)
+        StandIn StartStandIn(out string uri, int width = 1080, int height = 1920)
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            var standIn = new StandIn(port, 1080, 1920);
+            var standIn = new StandIn(port, width, height);
             standIn.Start();
             standIns.Add(standIn);
             uri = $"http://127.0.0.1:{port}/wd/hub";
@@ -73,7 +73,7 @@ namespace androidTest.Tests
         public void Start_ReadsFourLinesAPhoneAndRunsEachPhoneInItsThread()
         {
             var first = StartStandIn(out string uri1);
-            var second = StartStandIn(out string uri2);
+            var second = StartStandIn(out string uri2, 720, 1280);
             string output = RunProgram($"uid1\n9.0\n{uri1}\n1\nuid2\n10.0\n{uri2}\n2\nuid3\n9.0\n{uri1}\ntwo\nlast line\n");
 
             Assert.Contains("テスト端末[3台]情報", output);
@@ -82,6 +82,8 @@ namespace androidTest.Tests
             Assert.Contains("[uid3] ", output);   // a bad count ends its own thread alone
             Assert.Equal(new[] { "begin", "end" }, SessionsOf(first));
             Assert.Equal(new[] { "begin", "end", "begin", "end" }, SessionsOf(second));
+            Assert.Equal(1, output.Split("解像度: Width:[1080],Height:[1920]").Length - 1);   // each thread its own screen
+            Assert.Equal(2, output.Split("解像度: Width:[720],Height:[1280]").Length - 1);
 
             output = RunProgram(null);
             Assert.Contains("Appium自動化テスト配置読み込み失敗", output);
