@@ -349,13 +349,13 @@ namespace androidTest
             {
 
                 // With a timeout of zero or less the code falls through to the wait below. A
-                // NoSuchElementException is only turned into null on the positive-timeout path.
+                // missing element's timeout is only turned into null on the positive-timeout path.
                 if (timeoutInSeconds > 0)
                 {
                     return wait.Until(drv => drv.FindElement(by));
                 }
             }
-            catch (NoSuchElementException)
+            catch (WebDriverTimeoutException)
             {
                 return null;
             }

@@ -161,6 +161,7 @@ namespace androidTest.Tests
                 Assert.NotNull(driver.FindElement(By.Id(App + "textlink"), 1));
                 var watch = Stopwatch.StartNew();
                 Assert.False(driver.ElementProcess(By.Id(App + "missing"), 1));
+                Assert.Null(driver.FindElement(By.Id(App + "missing"), 1));
                 Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(1));
                 Assert.Single(driver.FindElements(By.Id(App + "textlink"), 0));
                 Assert.Empty(driver.FindElements(By.Id(App + "missing"), 0));
