@@ -321,24 +321,24 @@ namespace androidTest
         //Element探す
         public static bool ElementProcess(this IWebDriver driver, By by, int timeoutInSeconds)
         {
-            bool retturntype = false;
+            bool found = false;
             try
             {
                 // When the wait times out, FindElements returns null. Count then throws, and the
                 // catch below turns that into false, so a missing element never stops the test.
-                int statecode = FindElements(driver, by, timeoutInSeconds).Count;
-                if (statecode > 0)
+                int elementCount = FindElements(driver, by, timeoutInSeconds).Count;
+                if (elementCount > 0)
                 {
-                    Console.WriteLine("found Element[{0}],Count[{1}]", by, statecode);
-                    retturntype = true;
+                    Console.WriteLine("found Element[{0}],Count[{1}]", by, elementCount);
+                    found = true;
                 }
             }
             catch
             {
                 Console.WriteLine("Element not found[{0}]", by);
-                retturntype = false;
+                found = false;
             }
-            return retturntype;
+            return found;
         }
 
         //TimeOutの素早さ調整
