@@ -289,7 +289,7 @@ namespace androidTest
                     driver.FindElement(By.Id("com.example.dorbelor.test2:id/gachabutton")).Click();
                     if (driver.ElementProcess(By.Id("com.example.dorbelor.test2:id/gachadescription"), 5))
                     {
-                        Console.WriteLine("ガチャ排出：{0}", driver.FindElement(By.Id("com.example.dorbelor.test2:id/gachadescription")).Text.ToString());
+                        Console.WriteLine("ガチャ排出：{0}", driver.FindElement(By.Id("com.example.dorbelor.test2:id/gachadescription")).Text);
                     }
                 }
             }
