@@ -321,7 +321,7 @@ namespace androidTest
         //Element探す
         public static bool ElementProcess(this IWebDriver driver, By by, int timeoutInSeconds)
         {
-            bool found = false;
+            bool retturntype = false;
             try
             {
                 // When the wait times out, FindElements returns null. Count then throws, and the
@@ -330,15 +330,15 @@ namespace androidTest
                 if (elementCount > 0)
                 {
                     Console.WriteLine("found Element[{0}],Count[{1}]", by, elementCount);
-                    found = true;
+                    retturntype = true;
                 }
             }
             catch
             {
                 Console.WriteLine("Element not found[{0}]", by);
-                found = false;
+                retturntype = false;
             }
-            return found;
+            return retturntype;
         }
 
         //TimeOutの素早さ調整
